@@ -19,17 +19,15 @@ namespace RemoteHubAgent.Tests
     /// </summary>
     internal static class Support
     {
-        internal static readonly string Bin = Path.GetDirectoryName(typeof(Support).Assembly.Location);
+        internal static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Support).Assembly.CodeBase).LocalPath);
         internal static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", ".."));
         internal static readonly string Configuration = new DirectoryInfo(Bin).Parent.Name;
         internal static readonly string AgentBin = Path.Combine(Root, "001_RemoteHubAgent", "bin", Configuration, "net48");
         internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         /// <summary>
-        /// The in-process agent's folder; set before Program's first use reads it.
+        /// test.runsettings points the in-process agent's folder away from the user's profile.
         /// </summary>
-        internal static readonly string AgentFolder = Path.Combine(Path.GetTempPath(), "connect-agent-tests-" + Process.GetCurrentProcess().Id);
-        static Support() { Environment.SetEnvironmentVariable("REMOTEHUB_AGENT_DIR", AgentFolder); }
-        internal static string Fresh() { if (Directory.Exists(AgentFolder)) Directory.Delete(AgentFolder, true); Assert.Equal(AgentFolder, Program.Folder); return AgentFolder; }
+        internal static void Fresh() { Assert.Equal("/tmp/connect-agent-tests", Program.Folder); if (Directory.Exists(Program.Folder)) Directory.Delete(Program.Folder, true); }
 
         internal static Process Start(string exe, string arguments, Dictionary<string, string> env = null)
         {
@@ -52,7 +50,7 @@ namespace RemoteHubAgent.Tests
         internal static void Pump(Func<bool> until, int milliseconds = 20000)
         {
             var watch = Stopwatch.StartNew();
-            while (!until()) { Assert.True(watch.ElapsedMilliseconds < milliseconds, "condition not reached in time"); Application.DoEvents(); Thread.Sleep(20); }
+            while (!until()) { if (watch.ElapsedMilliseconds >= milliseconds) throw new TimeoutException("condition not reached in time; windows show: " + string.Join(" | ", Application.OpenForms.Cast<Form>().SelectMany(f => All(f)).Where(c => c.Visible && c.Text != "").Select(c => c.Text))); Application.DoEvents(); Thread.Sleep(20); }
         }
         internal static IEnumerable<Control> All(Control root) { foreach (Control c in root.Controls) { yield return c; foreach (var d in All(c)) yield return d; } }
         internal static T Find<T>(Control root, string text) where T : Control { return All(root).OfType<T>().First(c => c.Text == text); }
@@ -73,7 +71,8 @@ namespace RemoteHubAgent.Tests
             Url = "http://127.0.0.1:" + port;
             process = Support.Start(Path.Combine(Support.Root, "stubs", "RemoteHubServer", "bin", Support.Configuration, "net48", "RemoteHubServer.exe"), "--port " + port + " " + arguments);
             process.OutputDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); }; process.BeginOutputReadLine();
-            Support.Pump(() => Log.Contains("listening"));
+            process.ErrorDataReceived += (s, e) => { lock (log) log.AppendLine(e.Data); }; process.BeginErrorReadLine();
+            try { Support.Pump(() => Log.Contains("listening")); } catch (Exception) { throw new Exception("server: " + Log); }
         }
         internal string Log { get { lock (log) return log.ToString(); } }
         internal int Calls(string path) { return Log.Split('\n').Count(l => l.Contains(" " + path + " -> 200")); }

@@ -36,6 +36,8 @@ namespace RemoteHubAgent
         private Thread worker;
         private volatile bool exiting, active;
         private bool closeNow;
+        // The request on screen (UI thread); the worker keeps its own in prompted.
+        private Pending shown;
         private string exitOrigin = "local";
         // Worker-owned session state.
         private Pending session, prompted;
@@ -103,8 +105,8 @@ namespace RemoteHubAgent
             status = AddLabel("Starting…");
             requestTitle = AddLabel("Your approval is required", true); request = AddLabel("");
             banner = stack.Add(new Label { ForeColor = Color.White, BackColor = Color.FromArgb(190, 30, 45), Font = new Font(Font, FontStyle.Bold), Padding = new Padding(6) });
-            allow = AddButton("Allow screen + control", delegate { var p = prompted; if (p != null) actions.Enqueue(() => Approve(p)); ShowRequest(null); });
-            reject = AddButton("Reject / Disconnect", delegate { var p = prompted; ShowRequest(null); actions.Enqueue(() => { if (session != null) EndSession("local", "Disconnected locally"); else if (p != null) { Post("/api/remote/agent-stop", Program.StopIdentity(config, p.sessionId, "local")); Online(); } }); });
+            allow = AddButton("Allow screen + control", delegate { var p = shown; ShowRequest(null); if (p != null) actions.Enqueue(() => Approve(p)); });
+            reject = AddButton("Reject / Disconnect", delegate { var p = shown; ShowRequest(null); actions.Enqueue(() => { if (session != null) EndSession("local", "Disconnected locally"); else if (p != null) { prompted = null; Post("/api/remote/agent-stop", Program.StopIdentity(config, p.sessionId, "local")); Online(); } }); });
             AddLabel("CHAT AND CLIPBOARD · available during an active connection", true);
             chatLog = stack.Add(new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical });
             chatInput = stack.Add(new TextBox());
@@ -126,14 +128,14 @@ namespace RemoteHubAgent
         }
         private void ShowRequest(Pending p)
         {
-            prompted = p; requestTitle.Visible = request.Visible = allow.Visible = p != null; reject.Visible = p != null || active;
+            shown = p; requestTitle.Visible = request.Visible = allow.Visible = p != null; reject.Visible = p != null || active;
             if (p == null) return;
             request.Text = AgentLanguage.Translate("Connection request from:\n") + p.organizationName + "\n" + p.email;
             OpenWindow();
         }
         private void ShowActive(bool on)
         {
-            active = on; banner.Visible = on; reject.Visible = on || prompted != null;
+            active = on; banner.Visible = on; reject.Visible = on || shown != null;
             Say(banner, Unattended ? "UNATTENDED CONTROL ACTIVE — Disconnect to stop" : "REMOTE CONTROL ACTIVE — use Disconnect to stop");
             Say(chatStatus, on ? "" : "Available when connected");
             // The hidden machine worker shows the banner to the signed-in user while controlled.
@@ -196,9 +198,10 @@ namespace RemoteHubAgent
                 try { Step(); }
                 catch (AgentRequestException ex)
                 {
-                    // Status 0: the server is unreachable for now; the heartbeat retries. A session
-                    // survives short outages and ends only when contact is lost for long.
-                    if (ex.Status == 0) { schedule.DelayHeartbeat(3000); schedule.DelayInput(1000); Ui(() => Say(status, AgentLanguage.Translate("Connecting to ") + config.Server)); }
+                    // No answer at all: a session survives short outages and ends only when contact
+                    // is lost for long; outside one, status 0 means unreachable for now and retried.
+                    if (ex.Status <= 0 && session != null) schedule.DelayInput(1000);
+                    else if (ex.Status == 0) { schedule.DelayHeartbeat(3000); schedule.DelayInput(1000); Ui(() => Say(status, AgentLanguage.Translate("Connecting to ") + config.Server)); }
                     else if (session != null) EndSession(null, ex.Message);
                     else { schedule.DelayInput(3000); Ui(() => Say(status, ex.Message)); }
                 }

@@ -152,7 +152,7 @@ namespace RemoteHubServer
         }
         static Device Authenticate(Dictionary<string, object> p) { Device d; if (!devices.TryGetValue(S(p, "deviceId") ?? "", out d) || d.Token != S(p, "heartbeatToken")) throw new Failure(401, "Unknown device or token"); return d; }
         static Session Find(string id) { Session s; if (id == null || !sessions.TryGetValue(id, out s)) throw new Failure(404, "Unknown session"); return s; }
-        static void Active(Session s) { if (s.State != "active") throw new Failure(409, "Session is not active"); }
+        static void Active(Session s) { if (s.State != "active") throw new Failure(410, "Session ended"); }
         static object[] Drain(Session s) { var e = s.Events.ToArray(); s.Events.Clear(); return e; }
         static string S(Dictionary<string, object> p, string key) { object v; return p.TryGetValue(key, out v) && v != null ? Convert.ToString(v) : null; }
         static bool B(Dictionary<string, object> p, string key) { object v; return p.TryGetValue(key, out v) && v is bool && (bool)v; }

@@ -1,0 +1,223 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+using static RemoteHubAgent.Tests.Support;
+
+namespace RemoteHubAgent.Tests
+{
+    /// <summary>
+    /// The agent window in this process against the stub server, clicked as its user would.
+    /// </summary>
+    public class FormTests
+    {
+        static AgentForm Online(StubServer server, Config config)
+        {
+            var form = new AgentForm(config, new string[0], true, null); form.Show();
+            Pump(() => server.Calls("/api/heartbeat") > 0 && (Shows(form, "Online — waiting for connection request") || Shows(form, "Online — unattended access enabled")));
+            return form;
+        }
+        static string Active(StubServer server, AgentForm form, Config config, string codec = "jpeg")
+        {
+            string sid = server.Request(config.DeviceId, codec);
+            if (!config.AllowUnattended) { Pump(() => Shows(form, "Allow screen + control")); Click(form, "Allow screen + control"); }
+            Pump(() => Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop") || Shows(form, "UNATTENDED CONTROL ACTIVE — Disconnect to stop"));
+            return sid;
+        }
+        static object Of(Dictionary<string, object> session, string key) { return session[key]; }
+        static IEnumerable<object> List(Dictionary<string, object> session, string key) { return ((System.Collections.IEnumerable)session[key]).Cast<object>(); }
+
+        [Fact]
+        public void RegistersFromWindowAndGoesOnline()
+        {
+            Fresh();
+            using (var server = new StubServer("--code ONE"))
+            using (var form = new AgentForm(null, new[] { "--server", server.Url }, true, null))
+            {
+                form.Show();
+                Click(form, "Register computer");
+                Assert.True(Shows(form, "Enter the one-time deployment code from your administrator."));
+                All(form).OfType<TextBox>().ElementAt(1).Text = "ONE";
+                Click(form, "Register computer");
+                Pump(() => Shows(form, "Online — waiting for connection request") && Shows(form, "Connection policy: ask for approval on every connection"));
+                Assert.Contains("dpapi:", File.ReadAllText(Program.ConfigPath));
+                var metadata = (Dictionary<string, object>)((Dictionary<string, object>)server.Devices()[0])["metadata"];
+                Assert.True(Convert.ToInt64(metadata["uptimeSeconds"]) > 0); Assert.True(metadata.ContainsKey("idleSeconds"));
+            }
+        }
+
+        [Fact]
+        public void RegistrationErrorsAreShown()
+        {
+            Fresh();
+            using (var server = new StubServer("--code ONE"))
+            using (var form = new AgentForm(null, new[] { "--server", server.Url }, true, null))
+            {
+                form.Show(); var boxes = All(form).OfType<TextBox>().ToArray();
+                boxes[1].Text = "WRONG"; Click(form, "Register computer");
+                Pump(() => Shows(form, "Deployment code is invalid or was already used"));
+                boxes[2].Text = "abc"; Click(form, "Register computer");
+                Pump(() => Shows(form, "Certificate SHA-256 must contain 64 hexadecimal characters."));
+                boxes[0].Text = "http://127.0.0.1:1"; boxes[2].Text = ""; Click(form, "Register computer");
+                Pump(() => Shows(form, "Cannot reach the server. Check its address and certificate."));
+                Assert.False(File.Exists(Program.ConfigPath));
+            }
+        }
+
+        [Fact]
+        public void RequestRejectedThenAllowedSendsFrames()
+        {
+            Fresh();
+            using (var server = new StubServer("--code ONE"))
+            {
+                var config = Program.Enroll(server.Url, "ONE", null);
+                using (var form = Online(server, config))
+                {
+                    string first = server.Request(config.DeviceId);
+                    Pump(() => Shows(form, "Allow screen + control") && Shows(form, "Connection request from:\nAcme IT\ntech@example.com"));
+                    Click(form, "Reject / Disconnect");
+                    Pump(() => (string)Of(server.Session(first), "state") == "ended");
+                    Assert.Equal("local", Of(server.Session(first), "stopOrigin"));
+                    string second = Active(server, form, config);
+                    Pump(() => (int)Of(server.Session(second), "frames") > 0);
+                    Assert.Equal("jpeg", Of(server.Session(second), "frameCodec"));
+                }
+            }
+        }
+
+        [Fact]
+        public void RequestThatDisappearsIsExpired()
+        {
+            Fresh();
+            using (var server = new StubServer("--code ONE"))
+            {
+                var config = Program.Enroll(server.Url, "ONE", null);
+                using (var form = Online(server, config))
+                {
+                    string sid = server.Request(config.DeviceId);
+                    Pump(() => Shows(form, "Allow screen + control"));
+                    server.Post("/viewer/end", new { sessionId = sid });
+                    Pump(() => Shows(form, "Request expired or cancelled") && !Shows(form, "Allow screen + control"));
+                }
+            }
+        }
+
+        [Fact]
+        public void ChatAndClipboardPassBothWays()
+        {
+            Fresh();
+            using (var server = new StubServer("--code ONE"))
+            {
+                var config = Program.Enroll(server.Url, "ONE", null);
+                using (var form = Online(server, config))
+                {
+                    Click(form, "Send chat"); Assert.True(Shows(form, "Chat is available during an active session"));
+                    string sid = Active(server, form, config);
+                    server.Send(sid, new { type = "chat", text = "hello from tech" });
+                    server.Send(sid, new { type = "clipboard", text = "from the technician" });
+                    var log = All(form).OfType<TextBox>().First(t => t.Multiline);
+                    Pump(() => log.Text.Contains("Technician: hello from tech") && Clipboard.GetText() == "from the technician");
+                    All(form).OfType<TextBox>().First(t => !t.Multiline).Text = "hello from user"; Click(form, "Send chat");
+                    Clipboard.SetText("from the user"); Click(form, "Send clipboard text");
+                    Assert.True(Shows(form, "You shared clipboard text."));
+                    Pump(() => server.Log.Contains("agent-event") && List(server.Session(sid), "chat").Contains("hello from user") && List(server.Session(sid), "clipboard").Contains("from the user"));
+                    Clipboard.SetText(new string('x', AgentForm.ClipboardLimit + 1)); Click(form, "Send clipboard text");
+                    Assert.True(Shows(form, "Clipboard must contain text up to 16,000 characters"));
+                }
+            }
+        }
+
+        [Fact]
+        public void DisconnectLocallyAndSessionEndedByServer()
+        {
+            Fresh();
+            using (var server = new StubServer("--code ONE"))
+            {
+                var config = Program.Enroll(server.Url, "ONE", null);
+                using (var form = Online(server, config))
+                {
+                    string first = Active(server, form, config);
+                    Click(form, "Reject / Disconnect");
+                    Pump(() => Shows(form, "Disconnected locally") && (string)Of(server.Session(first), "stopOrigin") == "local");
+                    string second = Active(server, form, config);
+                    server.Post("/viewer/end", new { sessionId = second });
+                    Pump(() => Shows(form, "Session ended") && !Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop"));
+                }
+            }
+        }
+
+        [Fact]
+        public void LostServerStopsControl()
+        {
+            Fresh();
+            var server = new StubServer("--code ONE");
+            var config = Program.Enroll(server.Url, "ONE", null);
+            using (var form = Online(server, config))
+            {
+                Active(server, form, config);
+                server.Dispose();
+                Pump(() => Shows(form, "Connection lost — control stopped"), AgentForm.LostAfterMs + 10000);
+                Pump(() => Shows(form, "Connecting to " + server.Url));
+            }
+        }
+
+        [Fact]
+        public void VideoThroughHelperFallsBackToJpegWhenItDies()
+        {
+            Fresh(); VideoEngine.HelperDirectory = AgentBin;
+            using (var server = new StubServer("--code ONE"))
+            {
+                var config = Program.Enroll(server.Url, "ONE", null);
+                using (var form = Online(server, config))
+                {
+                    string sid = Active(server, form, config, "h264");
+                    Pump(() => (string)Of(server.Session(sid), "frameCodec") == "h264");
+                    using (var frame = new System.Net.WebClient()) Assert.Equal(0xFF, frame.DownloadData(server.Url + "/viewer/frame?id=" + sid)[0]);
+                    foreach (var helper in Process.GetProcesses().Where(p => { try { return p.ProcessName.Contains("mono") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("Connect.VideoHost.exe"); } catch { return false; } })) helper.Kill();
+                    Pump(() => (string)Of(server.Session(sid), "frameCodec") == "jpeg" && (string)Of(server.Session(sid), "videoCodec") == "jpeg");
+                }
+            }
+        }
+
+        static ToolStripItem Tray(AgentForm form, string text) { return ((NotifyIcon)typeof(AgentForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text); }
+
+        [Fact]
+        public void TrayHidesOpensDisablesUnattendedAndExits()
+        {
+            Fresh();
+            using (var server = new StubServer("--unattended-code TWO"))
+            {
+                var config = Program.Enroll(server.Url, "TWO", null, true);
+                var form = Online(server, config);
+                form.Close(); Application.DoEvents();
+                Assert.False(form.Visible); Assert.False(form.IsDisposed);
+                Tray(form, "Open Connect Agent").PerformClick(); Assert.True(form.Visible);
+                string sid = Active(server, form, config);
+                Tray(form, "Disable unattended access (require approval)").PerformClick();
+                Pump(() => Shows(form, "Unattended access disabled locally") && (string)Of(server.Session(sid), "stopOrigin") == "local");
+                Assert.Contains("\"AllowUnattended\":false", File.ReadAllText(Program.ConfigPath));
+                Assert.False(Tray(form, "Disable unattended access (require approval)").Visible);
+                Tray(form, "Exit Agent (go offline)").PerformClick();
+                Pump(() => form.IsDisposed || !form.Visible);
+            }
+        }
+
+        [Fact]
+        public void SupervisorStopEndsSessionAndExits()
+        {
+            Fresh();
+            using (var server = new StubServer("--unattended-code TWO"))
+            {
+                var config = Program.Enroll(server.Url, "TWO", null, true);
+                var form = Online(server, config);
+                string sid = Active(server, form, config);
+                form.SupervisorStop();
+                Pump(() => (string)Of(server.Session(sid), "stopOrigin") == "supervisor" && (form.IsDisposed || !form.Visible));
+            }
+        }
+    }
+}
