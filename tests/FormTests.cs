@@ -160,8 +160,7 @@ namespace RemoteHubAgent.Tests
             {
                 Active(server, form, config);
                 server.Dispose();
-                Pump(() => Shows(form, "Connection lost — control stopped"), AgentForm.LostAfterMs + 10000);
-                Pump(() => Shows(form, "Connecting to " + server.Url));
+                Pump(() => Shows(form, "Connection lost — control stopped") && !Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop"), AgentForm.LostAfterMs + 10000);
             }
         }
 

@@ -45,6 +45,7 @@ namespace RemoteHubAgent
         private int display;
         private VideoEngine video;
         internal const int ChatQueueLimit = 5, ClipboardLimit = 16000, LostAfterMs = 20000;
+        private const string LostText = "Connection lost — control stopped";
 
         /// <summary>
         /// With no config the window registers the computer first; managedWindow keeps the shape
@@ -201,12 +202,13 @@ namespace RemoteHubAgent
                     // No answer at all: a session survives short outages and ends only when contact
                     // is lost for long; outside one, status 0 means unreachable for now and retried.
                     if (ex.Status <= 0 && session != null) schedule.DelayInput(1000);
-                    else if (ex.Status == 0) { schedule.DelayHeartbeat(3000); schedule.DelayInput(1000); Ui(() => Say(status, AgentLanguage.Translate("Connecting to ") + config.Server)); }
+                    else if (ex.Status == 0) { schedule.DelayHeartbeat(3000); schedule.DelayInput(1000); Ui(() => { if (status.Text != AgentLanguage.Translate(LostText)) Say(status, AgentLanguage.Translate("Connecting to ") + config.Server); }); }
                     else if (session != null) EndSession(null, ex.Message);
                     else { schedule.DelayInput(3000); Ui(() => Say(status, ex.Message)); }
                 }
                 catch (Exception ex) { Trace.WriteLine(ex); schedule.DelayInput(1000); }
-                if (session != null && contact.ElapsedMilliseconds > LostAfterMs) EndSession(null, "Connection lost — control stopped");
+                // The lost text stays until the server answers again, so the user sees why control stopped.
+                if (session != null && contact.ElapsedMilliseconds > LostAfterMs) EndSession(null, LostText);
                 Thread.Sleep(15);
             }
             try { if (session != null) EndSession(exitOrigin, "Stopped"); } catch { }
