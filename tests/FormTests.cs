@@ -28,6 +28,18 @@ namespace RemoteHubAgent.Tests
             Pump(() => Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop") || Shows(form, "UNATTENDED CONTROL ACTIVE — Disconnect to stop"));
             return sid;
         }
+        /// <summary>
+        /// A fresh stub server, a registration through Program.Enroll, and the window online on it.
+        /// </summary>
+        static void WithOnline(bool unattended, Action<StubServer, AgentForm, Config> body)
+        {
+            Fresh();
+            using (var server = new StubServer(unattended ? "--unattended-code TWO" : "--code ONE"))
+            {
+                var config = Program.Enroll(server.Url, unattended ? "TWO" : "ONE", null, unattended);
+                using (var form = Online(server, config)) body(server, form, config);
+            }
+        }
         static object Of(Dictionary<string, object> session, string key) { return session[key]; }
         static IEnumerable<object> List(Dictionary<string, object> session, string key) { return ((System.Collections.IEnumerable)session[key]).Cast<object>(); }
 
@@ -71,83 +83,63 @@ namespace RemoteHubAgent.Tests
         [Fact]
         public void RequestRejectedThenAllowedSendsFrames()
         {
-            Fresh();
-            using (var server = new StubServer("--code ONE"))
+            WithOnline(false, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "ONE", null);
-                using (var form = Online(server, config))
-                {
-                    string first = server.Request(config.DeviceId);
-                    Pump(() => Shows(form, "Allow screen + control") && Shows(form, "Connection request from:\nAcme IT\ntech@example.com"));
-                    Click(form, "Reject / Disconnect");
-                    Pump(() => (string)Of(server.Session(first), "state") == "ended");
-                    Assert.Equal("local", Of(server.Session(first), "stopOrigin"));
-                    string second = Active(server, form, config);
-                    Pump(() => (int)Of(server.Session(second), "frames") > 0);
-                    Assert.Equal("jpeg", Of(server.Session(second), "frameCodec"));
-                }
-            }
+                string first = server.Request(config.DeviceId);
+                Pump(() => Shows(form, "Allow screen + control") && Shows(form, "Connection request from:\nAcme IT\ntech@example.com"));
+                Click(form, "Reject / Disconnect");
+                Pump(() => (string)Of(server.Session(first), "state") == "ended");
+                Assert.Equal("local", Of(server.Session(first), "stopOrigin"));
+                string second = Active(server, form, config);
+                Pump(() => (int)Of(server.Session(second), "frames") > 0);
+                Assert.Equal("jpeg", Of(server.Session(second), "frameCodec"));
+            });
         }
 
         [Fact]
         public void RequestThatDisappearsIsExpired()
         {
-            Fresh();
-            using (var server = new StubServer("--code ONE"))
+            WithOnline(false, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "ONE", null);
-                using (var form = Online(server, config))
-                {
-                    string sid = server.Request(config.DeviceId);
-                    Pump(() => Shows(form, "Allow screen + control"));
-                    server.Post("/viewer/end", new { sessionId = sid });
-                    Pump(() => Shows(form, "Request expired or cancelled") && !Shows(form, "Allow screen + control"));
-                }
-            }
+                string sid = server.Request(config.DeviceId);
+                Pump(() => Shows(form, "Allow screen + control"));
+                server.Post("/viewer/end", new { sessionId = sid });
+                Pump(() => Shows(form, "Request expired or cancelled") && !Shows(form, "Allow screen + control"));
+            });
         }
 
         [Fact]
         public void ChatAndClipboardPassBothWays()
         {
-            Fresh();
-            using (var server = new StubServer("--code ONE"))
+            WithOnline(false, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "ONE", null);
-                using (var form = Online(server, config))
-                {
-                    Click(form, "Send chat"); Assert.True(Shows(form, "Chat is available during an active session"));
-                    string sid = Active(server, form, config);
-                    server.Send(sid, new { type = "chat", text = "hello from tech" });
-                    server.Send(sid, new { type = "clipboard", text = "from the technician" });
-                    var log = All(form).OfType<TextBox>().First(t => t.Multiline);
-                    Pump(() => log.Text.Contains("Technician: hello from tech") && Clipboard.GetText() == "from the technician");
-                    All(form).OfType<TextBox>().First(t => !t.Multiline).Text = "hello from user"; Click(form, "Send chat");
-                    Clipboard.SetText("from the user"); Click(form, "Send clipboard text");
-                    Assert.True(Shows(form, "You shared clipboard text."));
-                    Pump(() => server.Log.Contains("agent-event") && List(server.Session(sid), "chat").Contains("hello from user") && List(server.Session(sid), "clipboard").Contains("from the user"));
-                    Clipboard.SetText(new string('x', AgentForm.ClipboardLimit + 1)); Click(form, "Send clipboard text");
-                    Assert.True(Shows(form, "Clipboard must contain text up to 16,000 characters"));
-                }
-            }
+                Click(form, "Send chat"); Assert.True(Shows(form, "Chat is available during an active session"));
+                string sid = Active(server, form, config);
+                server.Send(sid, new { type = "chat", text = "hello from tech" });
+                server.Send(sid, new { type = "clipboard", text = "from the technician" });
+                var log = All(form).OfType<TextBox>().First(t => t.Multiline);
+                Pump(() => log.Text.Contains("Technician: hello from tech") && Clipboard.GetText() == "from the technician");
+                All(form).OfType<TextBox>().First(t => !t.Multiline).Text = "hello from user"; Click(form, "Send chat");
+                Clipboard.SetText("from the user"); Click(form, "Send clipboard text");
+                Assert.True(Shows(form, "You shared clipboard text."));
+                Pump(() => server.Log.Contains("agent-event") && List(server.Session(sid), "chat").Contains("hello from user") && List(server.Session(sid), "clipboard").Contains("from the user"));
+                Clipboard.SetText(new string('x', AgentForm.ClipboardLimit + 1)); Click(form, "Send clipboard text");
+                Assert.True(Shows(form, "Clipboard must contain text up to 16,000 characters"));
+            });
         }
 
         [Fact]
         public void DisconnectLocallyAndSessionEndedByServer()
         {
-            Fresh();
-            using (var server = new StubServer("--code ONE"))
+            WithOnline(false, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "ONE", null);
-                using (var form = Online(server, config))
-                {
-                    string first = Active(server, form, config);
-                    Click(form, "Reject / Disconnect");
-                    Pump(() => Shows(form, "Disconnected locally") && (string)Of(server.Session(first), "stopOrigin") == "local");
-                    string second = Active(server, form, config);
-                    server.Post("/viewer/end", new { sessionId = second });
-                    Pump(() => Shows(form, "Session ended") && !Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop"));
-                }
-            }
+                string first = Active(server, form, config);
+                Click(form, "Reject / Disconnect");
+                Pump(() => Shows(form, "Disconnected locally") && (string)Of(server.Session(first), "stopOrigin") == "local");
+                string second = Active(server, form, config);
+                server.Post("/viewer/end", new { sessionId = second });
+                Pump(() => Shows(form, "Session ended") && !Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop"));
+            });
         }
 
         [Fact]
@@ -167,19 +159,18 @@ namespace RemoteHubAgent.Tests
         [Fact]
         public void VideoThroughHelperFallsBackToJpegWhenItDies()
         {
-            Fresh(); VideoEngine.HelperDirectory = AgentBin;
-            using (var server = new StubServer("--code ONE"))
+            VideoEngine.HelperDirectory = AgentBin;
+            WithOnline(false, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "ONE", null);
-                using (var form = Online(server, config))
-                {
-                    string sid = Active(server, form, config, "h264");
-                    Pump(() => (string)Of(server.Session(sid), "frameCodec") == "h264");
-                    using (var frame = new System.Net.WebClient()) Assert.Equal(0xFF, frame.DownloadData(server.Url + "/viewer/frame?id=" + sid)[0]);
-                    foreach (var helper in Process.GetProcesses().Where(p => { try { return p.ProcessName.Contains("mono") && File.ReadAllText("/proc/" + p.Id + "/cmdline").Contains("Connect.VideoHost.exe"); } catch { return false; } })) helper.Kill();
-                    Pump(() => (string)Of(server.Session(sid), "frameCodec") == "jpeg" && (string)Of(server.Session(sid), "videoCodec") == "jpeg");
-                }
-            }
+                string sid = Active(server, form, config, "h264");
+                Pump(() => (string)Of(server.Session(sid), "frameCodec") == "h264");
+                using (var frame = new System.Net.WebClient()) Assert.Equal(0xFF, frame.DownloadData(server.Url + "/viewer/frame?id=" + sid)[0]);
+                Func<string, Process[]> helpers = arguments => Process.GetProcesses().Where(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Replace('\0', ' ').Contains("Connect.VideoHost.exe --stream " + Process.GetCurrentProcess().Id + arguments); } catch (IOException) { return false; } }).ToArray();
+                server.Send(sid, new { type = "video", display = 0, quality = "fast" });
+                Pump(() => helpers(" 0 960 900000").Length == 1 && helpers(" 0 1920").Length == 0);
+                foreach (var helper in helpers("")) helper.Kill();
+                Pump(() => (string)Of(server.Session(sid), "frameCodec") == "jpeg" && (string)Of(server.Session(sid), "videoCodec") == "jpeg");
+            });
         }
 
         static ToolStripItem Tray(AgentForm form, string text) { return ((NotifyIcon)typeof(AgentForm).GetField("tray", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == text); }
@@ -187,11 +178,8 @@ namespace RemoteHubAgent.Tests
         [Fact]
         public void TrayHidesOpensDisablesUnattendedAndExits()
         {
-            Fresh();
-            using (var server = new StubServer("--unattended-code TWO"))
+            WithOnline(true, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "TWO", null, true);
-                var form = Online(server, config);
                 form.Close(); Application.DoEvents();
                 Assert.False(form.Visible); Assert.False(form.IsDisposed);
                 Tray(form, "Open Connect Agent").PerformClick(); Assert.True(form.Visible);
@@ -202,21 +190,18 @@ namespace RemoteHubAgent.Tests
                 Assert.False(Tray(form, "Disable unattended access (require approval)").Visible);
                 Tray(form, "Exit Agent (go offline)").PerformClick();
                 Pump(() => form.IsDisposed || !form.Visible);
-            }
+            });
         }
 
         [Fact]
         public void SupervisorStopEndsSessionAndExits()
         {
-            Fresh();
-            using (var server = new StubServer("--unattended-code TWO"))
+            WithOnline(true, (server, form, config) =>
             {
-                var config = Program.Enroll(server.Url, "TWO", null, true);
-                var form = Online(server, config);
                 string sid = Active(server, form, config);
                 form.SupervisorStop();
                 Pump(() => (string)Of(server.Session(sid), "stopOrigin") == "supervisor" && (form.IsDisposed || !form.Visible));
-            }
+            });
         }
     }
 }
