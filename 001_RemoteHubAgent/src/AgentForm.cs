@@ -233,8 +233,9 @@ namespace RemoteHubAgent
                 schedule.DelayInput(session == null ? 1000 : (session.separateInput ? 40 : 100));
                 // A separate-input session reads its events from agent-input and polls for its
                 // state once a second.
-                if (session != null && session.separateInput) { Apply(TimedPoll("/api/remote/agent-input")); if (pollClock.ElapsedMilliseconds < 1000) return; }
-                pollClock.Restart(); Poll(TimedPoll("/api/remote/agent-poll"));
+                bool separate = session != null && session.separateInput;
+                if (separate) Apply(TimedPoll("/api/remote/agent-input"));
+                if (!separate || pollClock.ElapsedMilliseconds >= 1000) { pollClock.Restart(); Poll(TimedPoll("/api/remote/agent-poll")); }
             }
             if (session != null && schedule.CaptureDue) CaptureScreen();
             if (session != null && schedule.MetadataDue)
