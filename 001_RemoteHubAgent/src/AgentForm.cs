@@ -31,7 +31,7 @@ namespace RemoteHubAgent
         private readonly ToolStripMenuItem disableUnattended;
         private readonly VisualPointer pointer = new VisualPointer();
         private Label status, policy, note, requestTitle, request, banner, chatStatus;
-        private Button allow, reject, sendChat, sendClipboard;
+        private Button allow, reject;
         private TextBox chatLog, chatInput;
         private Thread worker;
         private volatile bool exiting, active;
@@ -111,8 +111,8 @@ namespace RemoteHubAgent
             AddLabel("CHAT AND CLIPBOARD · available during an active connection", true);
             chatLog = stack.Add(new TextBox { Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical });
             chatInput = stack.Add(new TextBox());
-            sendChat = AddButton("Send chat", delegate { SendChat(); });
-            sendClipboard = AddButton("Send clipboard text", delegate { SendClipboard(); });
+            AddButton("Send chat", delegate { SendChat(); });
+            AddButton("Send clipboard text", delegate { SendClipboard(); });
             chatStatus = AddLabel("Available when connected");
             ShowPolicy(); ShowRequest(null); ShowActive(false);
             AgentLanguage.Apply(this);
