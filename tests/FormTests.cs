@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using Xunit;
 using static RemoteHubAgent.Tests.Support;
@@ -170,6 +171,44 @@ namespace RemoteHubAgent.Tests
                 Pump(() => helpers(" 0 960 900000").Length == 1 && helpers(" 0 1920").Length == 0);
                 foreach (var helper in helpers("")) helper.Kill();
                 Pump(() => (string)Of(server.Session(sid), "frameCodec") == "jpeg" && (string)Of(server.Session(sid), "videoCodec") == "jpeg");
+            });
+        }
+
+        /// <summary>
+        /// Minimizes as a window manager does under Mono: _NET_WM_STATE_HIDDEN on the form's X window,
+        /// which stays while the form is hidden since no window manager runs here to clear it.
+        /// </summary>
+        static void Minimize(Form form)
+        {
+            IntPtr display = XOpenDisplay(IntPtr.Zero), root, parent, children; int count;
+            XQueryTree(display, form.Handle, out root, out parent, out children, out count);
+            XChangeProperty(display, parent, XInternAtom(display, "_NET_WM_STATE", false), XInternAtom(display, "ATOM", false), 32, 0, new[] { XInternAtom(display, "_NET_WM_STATE_HIDDEN", false) }, 1);
+            XCloseDisplay(display);
+        }
+        [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+        [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr display);
+        [DllImport("libX11.so.6")] static extern IntPtr XInternAtom(IntPtr display, string name, bool onlyIfExists);
+        [DllImport("libX11.so.6")] static extern int XQueryTree(IntPtr display, IntPtr window, out IntPtr root, out IntPtr parent, out IntPtr children, out int count);
+        [DllImport("libX11.so.6")] static extern int XChangeProperty(IntPtr display, IntPtr window, IntPtr property, IntPtr type, int format, int mode, IntPtr[] data, int count);
+
+        [Fact]
+        public void MinimizedWindowHidesAndComesBackForRequest()
+        {
+            WithOnline(false, (server, form, config) =>
+            {
+                Minimize(form);
+                Pump(() => !form.Visible);
+                Active(server, form, config);
+            });
+        }
+
+        [Fact]
+        public void UnattendedSessionOpensWindowFromTray()
+        {
+            WithOnline(true, (server, form, config) =>
+            {
+                form.Close(); Application.DoEvents(); Assert.False(form.Visible);
+                Active(server, form, config);
             });
         }
 

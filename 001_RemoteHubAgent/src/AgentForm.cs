@@ -35,7 +35,7 @@ namespace RemoteHubAgent
         private TextBox chatLog, chatInput;
         private Thread worker;
         private volatile bool exiting, active;
-        private bool closeNow;
+        private bool closeNow, opening;
         // The request on screen (UI thread); the worker keeps its own in prompted.
         private Pending shown;
         private string exitOrigin = "local";
@@ -66,7 +66,7 @@ namespace RemoteHubAgent
             tray.DoubleClick += delegate { OpenWindow(); };
             // Closing or minimizing only hides to the tray; Exit is the way out.
             FormClosing += delegate(object sender, FormClosingEventArgs e) { if (!closeNow && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; if (!Program.MachineWorker) Hide(); } };
-            Resize += delegate { if (WindowState == FormWindowState.Minimized && !Program.MachineWorker) Hide(); };
+            Resize += delegate { if (WindowState == FormWindowState.Minimized && !opening && !Program.MachineWorker) Hide(); };
             if (config == null) BuildRegistration(); else BuildOnline();
         }
 
@@ -139,10 +139,16 @@ namespace RemoteHubAgent
             active = on; banner.Visible = on; reject.Visible = on || shown != null;
             Say(banner, Unattended ? "UNATTENDED CONTROL ACTIVE — Disconnect to stop" : "REMOTE CONTROL ACTIVE — use Disconnect to stop");
             Say(chatStatus, on ? "" : "Available when connected");
+            // A session that becomes active opens the window with its banner, also from the tray.
             // The hidden machine worker shows the banner to the signed-in user while controlled.
+            if (on) OpenWindow();
             if (Program.MachineWorker && Program.ServiceInteractive) { Opacity = on ? 1 : 0; TopMost = on; }
         }
-        private void OpenWindow() { if (Program.MachineWorker) return; Show(); WindowState = FormWindowState.Normal; Activate(); }
+        /// <summary>
+        /// A form hidden after a minimize still reports Minimized under Mono, so Show raises Resize
+        /// with it; opening keeps the Resize handler from hiding the window again.
+        /// </summary>
+        private void OpenWindow() { if (Program.MachineWorker) return; opening = true; Show(); WindowState = FormWindowState.Normal; opening = false; Activate(); }
 
         private void SendChat()
         {
