@@ -189,11 +189,10 @@ internal sealed class ManagedLifetime : IDisposable {
         if (!created) { stop.Dispose(); throw new InvalidOperationException("Managed stop signal already exists"); }
         bool sasCreated;
         sas = new EventWaitHandle(false, EventResetMode.AutoReset, "Global\\RemoteHubSas-" + Process.GetCurrentProcess().Id, out sasCreated, security);
-        // The field is cleared so Dispose does not dispose it again. The stop event stays set and
-        // is disposed by Dispose only if the caller still calls it.
-        if (!sasCreated) { sas.Dispose(); sas = null; throw new InvalidOperationException("Managed secure-attention signal already exists"); }
-        desktopDefault = DesktopSignal("Default", security);
-        desktopWinlogon = DesktopSignal("Winlogon", security);
+        // The field is cleared so Dispose does not dispose it again. The caller gets no object when
+        // the constructor throws, so Dispose here releases the events already created.
+        if (!sasCreated) { sas.Dispose(); sas = null; Dispose(); throw new InvalidOperationException("Managed secure-attention signal already exists"); }
+        try { desktopDefault = DesktopSignal("Default", security); desktopWinlogon = DesktopSignal("Winlogon", security); } catch { Dispose(); throw; }
         timer = new System.Windows.Forms.Timer { Interval = 200 };
         // The stop check runs before the desktop report, so once stop is signalled the desktop
         // events are no longer updated. Stop is manual-reset, so it stays signalled.
