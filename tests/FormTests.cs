@@ -41,7 +41,6 @@ namespace RemoteHubAgent.Tests
                 using (var form = Online(server, config)) body(server, form, config);
             }
         }
-        static object Of(Dictionary<string, object> session, string key) { return session[key]; }
         static IEnumerable<object> List(Dictionary<string, object> session, string key) { return ((System.Collections.IEnumerable)session[key]).Cast<object>(); }
 
         [Fact]
@@ -89,11 +88,11 @@ namespace RemoteHubAgent.Tests
                 string first = server.Request(config.DeviceId);
                 Pump(() => Shows(form, "Allow screen + control") && Shows(form, "Connection request from:\nAcme IT\ntech@example.com"));
                 Click(form, "Reject / Disconnect");
-                Pump(() => (string)Of(server.Session(first), "state") == "ended");
-                Assert.Equal("local", Of(server.Session(first), "stopOrigin"));
+                Pump(() => (string)server.Session(first)["state"] == "ended");
+                Assert.Equal("local", server.Session(first)["stopOrigin"]);
                 string second = Active(server, form, config);
-                Pump(() => (int)Of(server.Session(second), "frames") > 0);
-                Assert.Equal("jpeg", Of(server.Session(second), "frameCodec"));
+                Pump(() => (int)server.Session(second)["frames"] > 0);
+                Assert.Equal("jpeg", server.Session(second)["frameCodec"]);
             });
         }
 
@@ -136,7 +135,7 @@ namespace RemoteHubAgent.Tests
             {
                 string first = Active(server, form, config);
                 Click(form, "Reject / Disconnect");
-                Pump(() => Shows(form, "Disconnected locally") && (string)Of(server.Session(first), "stopOrigin") == "local");
+                Pump(() => Shows(form, "Disconnected locally") && (string)server.Session(first)["stopOrigin"] == "local");
                 string second = Active(server, form, config);
                 server.Post("/viewer/end", new { sessionId = second });
                 Pump(() => Shows(form, "Session ended") && !Shows(form, "REMOTE CONTROL ACTIVE — use Disconnect to stop"));
@@ -164,13 +163,13 @@ namespace RemoteHubAgent.Tests
             WithOnline(false, (server, form, config) =>
             {
                 string sid = Active(server, form, config, "h264");
-                Pump(() => (string)Of(server.Session(sid), "frameCodec") == "h264");
+                Pump(() => (string)server.Session(sid)["frameCodec"] == "h264");
                 using (var frame = new System.Net.WebClient()) Assert.Equal(0xFF, frame.DownloadData(server.Url + "/viewer/frame?id=" + sid)[0]);
                 Func<string, Process[]> helpers = arguments => Process.GetProcesses().Where(p => { try { return File.ReadAllText("/proc/" + p.Id + "/cmdline").Replace('\0', ' ').Contains("Connect.VideoHost.exe --stream " + Process.GetCurrentProcess().Id + arguments); } catch (IOException) { return false; } }).ToArray();
                 server.Send(sid, new { type = "video", display = 0, quality = "fast" });
                 Pump(() => helpers(" 0 960 900000").Length == 1 && helpers(" 0 1920").Length == 0);
                 foreach (var helper in helpers("")) helper.Kill();
-                Pump(() => (string)Of(server.Session(sid), "frameCodec") == "jpeg" && (string)Of(server.Session(sid), "videoCodec") == "jpeg");
+                Pump(() => (string)server.Session(sid)["frameCodec"] == "jpeg" && (string)server.Session(sid)["videoCodec"] == "jpeg");
             });
         }
 
@@ -224,7 +223,7 @@ namespace RemoteHubAgent.Tests
                 Tray(form, "Open Connect Agent").PerformClick(); Assert.True(form.Visible);
                 string sid = Active(server, form, config);
                 Tray(form, "Disable unattended access (require approval)").PerformClick();
-                Pump(() => Shows(form, "Unattended access disabled locally") && (string)Of(server.Session(sid), "stopOrigin") == "local");
+                Pump(() => Shows(form, "Unattended access disabled locally") && (string)server.Session(sid)["stopOrigin"] == "local");
                 Assert.Contains("\"AllowUnattended\":false", File.ReadAllText(Program.ConfigPath));
                 Assert.False(Tray(form, "Disable unattended access (require approval)").Visible);
                 Tray(form, "Exit Agent (go offline)").PerformClick();
@@ -239,7 +238,7 @@ namespace RemoteHubAgent.Tests
             {
                 string sid = Active(server, form, config);
                 form.SupervisorStop();
-                Pump(() => (string)Of(server.Session(sid), "stopOrigin") == "supervisor" && (form.IsDisposed || !form.Visible));
+                Pump(() => (string)server.Session(sid)["stopOrigin"] == "supervisor" && (form.IsDisposed || !form.Visible));
             });
         }
     }
