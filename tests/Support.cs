@@ -22,7 +22,7 @@ namespace RemoteHubAgent.Tests
         internal static readonly string Bin = Path.GetDirectoryName(new Uri(typeof(Support).Assembly.CodeBase).LocalPath);
         internal static readonly string Root = Path.GetFullPath(Path.Combine(Bin, "..", "..", "..", ".."));
         internal static readonly string Configuration = new DirectoryInfo(Bin).Parent.Name;
-        internal static readonly string AgentBin = Path.Combine(Root, "001_RemoteHubAgent", "bin", Configuration, "net48");
+        internal static readonly string AgentBin = Path.Combine(Root, "RemoteHubAgent", "bin", Configuration, "net48");
         internal static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
         /// <summary>
         /// test.runsettings points the in-process agent's folder away from the user's profile.
