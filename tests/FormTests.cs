@@ -223,7 +223,9 @@ namespace RemoteHubAgent.Tests
                 Tray(form, "Open Connect Agent").PerformClick(); Assert.True(form.Visible);
                 string sid = Active(server, form, config);
                 Tray(form, "Disable unattended access (require approval)").PerformClick();
-                Pump(() => Shows(form, "Unattended access disabled locally") && (string)server.Session(sid)["stopOrigin"] == "local");
+                // The status line passes on with the next heartbeat; the policy line stays.
+                Assert.True(Shows(form, "Connection policy: ask for approval on every connection"));
+                Pump(() => (string)server.Session(sid)["stopOrigin"] == "local");
                 Assert.Contains("\"AllowUnattended\":false", File.ReadAllText(Program.ConfigPath));
                 Assert.False(Tray(form, "Disable unattended access (require approval)").Visible);
                 Tray(form, "Exit Agent (go offline)").PerformClick();
