@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
+using RemoteHubShared;
 
 namespace RemoteHubAgent {
 internal static class DeviceAccessSettings {
@@ -139,7 +140,7 @@ internal static class AgentPerformance {
     /// </summary>
     static string Kind(string desktop) { return desktop == "Default" || desktop == "Winlogon" ? desktop : "Unknown"; }
     internal static Dictionary<string,object> Snapshot(string inputDesktop, string workerDesktop) {
-        var result = new Dictionary<string,object> { { "schema", 1 }, { "agentVersion", "0.24.19-preview.1" }, { "inputDesktop", Kind(inputDesktop) }, { "workerDesktop", Kind(workerDesktop) }, { "atUtc", DateTime.UtcNow.ToString("o") } };
+        var result = new Dictionary<string,object> { { "schema", 1 }, { "agentVersion", AgentBuildInfo.Version }, { "inputDesktop", Kind(inputDesktop) }, { "workerDesktop", Kind(workerDesktop) }, { "atUtc", DateTime.UtcNow.ToString("o") } };
         lock (gate) { foreach (string name in names) { int v; result[name] = last.TryGetValue(name, out v) ? v : 0; result[name + "Max"] = maximum.TryGetValue(name, out v) ? v : 0; } }
         return result;
     }
@@ -150,7 +151,7 @@ internal static class AgentPerformance {
             // The file name follows the clamped desktop kind, giving at most three files: default,
             // winlogon and unknown.
             string id = Kind(Convert.ToString(snapshot["inputDesktop"])).ToLowerInvariant();
-            var record = new Dictionary<string,object> { { "schema", 1 }, { "agentVersion", "0.24.19-preview.1" }, { "inputDesktop", Kind(Convert.ToString(snapshot["inputDesktop"])) }, { "workerDesktop", Kind(Convert.ToString(snapshot["workerDesktop"])) }, { "atUtc", DateTime.UtcNow.ToString("o") } };
+            var record = new Dictionary<string,object> { { "schema", 1 }, { "agentVersion", AgentBuildInfo.Version }, { "inputDesktop", Kind(Convert.ToString(snapshot["inputDesktop"])) }, { "workerDesktop", Kind(Convert.ToString(snapshot["workerDesktop"])) }, { "atUtc", DateTime.UtcNow.ToString("o") } };
             // Every name gets a value and a Max value, each clamped to 0..60000. A missing or
             // non-int entry becomes 0, so the file always has the same keys.
             foreach (string name in names) { foreach (string suffix in new[] {name, name + "Max"}) { object value; record[suffix] = snapshot.TryGetValue(suffix, out value) && value is int ? Math.Max(0, Math.Min(60000, (int)value)) : 0; } }

@@ -165,7 +165,7 @@ namespace RemoteHubAgent {
    // then uses default certificate validation with no pinning.
    ValidateConnection(server, (pin ?? "").Replace(":", "").Replace(" ", "").Trim().ToLowerInvariant());
    Config c = new Config { Server = server.TrimEnd('/'), CertificatePin = (pin ?? "").Replace(":", "").Replace(" ", "").ToLowerInvariant(), Fingerprint = Guid.NewGuid().ToString("N") };
-   Reply r = Post(c, "/api/enroll", new { code = code, name = Environment.MachineName, fingerprint = c.Fingerprint, os = Environment.OSVersion.VersionString, type = "General", agentVersion = "0.24.19-preview.1", allowUnattended = allowUnattended }, null);
+   Reply r = Post(c, "/api/enroll", new { code = code, name = Environment.MachineName, fingerprint = c.Fingerprint, os = Environment.OSVersion.VersionString, type = "General", agentVersion = AgentBuildInfo.Version, allowUnattended = allowUnattended }, null);
    c.ConnectionMode = r.connectionMode ?? "attended";
    // Unattended access needs both the local flag and the server's agreement; a missing
    // connectionMode falls back to "attended", which turns it off.
@@ -195,7 +195,7 @@ namespace RemoteHubAgent {
    Save(c);
    return c;
   }
-  internal static Dictionary<string, object> Identity(Config c, string sid = null) { return new Dictionary<string, object> { {"deviceId", c.DeviceId}, {"heartbeatToken", c.HeartbeatToken}, {"agentVersion", "0.24.19-preview.1"}, {"sessionId", sid} }; }
+  internal static Dictionary<string, object> Identity(Config c, string sid = null) { return new Dictionary<string, object> { {"deviceId", c.DeviceId}, {"heartbeatToken", c.HeartbeatToken}, {"agentVersion", AgentBuildInfo.Version}, {"sessionId", sid} }; }
   internal static Dictionary<string, object> StopIdentity(Config c, string sid, string source) {
     var payload = Identity(c, sid);
     payload["stopOrigin"] = source;

@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using Connect.Updates;
+using RemoteHubShared;
 
 namespace RemoteHubAgent
 {
@@ -93,7 +94,7 @@ namespace RemoteHubAgent
             // manual and may prompt and install.
             checkUpdate.Click += async delegate { await CheckUpdates(true); };
             layout.Controls.Add(checkUpdate);
-            layout.Controls.Add(new Label { Text = "Connect Agent 0.24.19-preview.1 · connect.brasalor-it.com", AutoSize = true });
+            layout.Controls.Add(new Label { Text = "Connect Agent " + AgentBuildInfo.Version + " · connect.brasalor-it.com", AutoSize = true });
             // A user close only hides the window so the tray keeps running; other close reasons,
             // or a close after ExitTray, really close it.
             window.FormClosing += delegate(object sender, FormClosingEventArgs args) { if (!stopped && args.CloseReason == CloseReason.UserClosing) { args.Cancel = true; window.Hide(); } };
@@ -164,9 +165,9 @@ namespace RemoteHubAgent
             {
                 var release = await updates.CheckAsync();
                 if (stopped) return;
-                if (!ReleasePolicy.Newer(release.version, "0.24.19-preview.1"))
+                if (!ReleasePolicy.Newer(release.version, AgentBuildInfo.Version))
                 {
-                    if (manual) MessageBox.Show("You are up to date.\nInstalled: 0.24.19-preview.1", "Connect updates");
+                    if (manual) MessageBox.Show("You are up to date.\nInstalled: " + AgentBuildInfo.Version, "Connect updates");
                     return;
                 }
                 // Automatic checks never prompt or download; they show at most one balloon per
