@@ -250,8 +250,8 @@ namespace BrasaLor.Connect.ServiceHost {
   }
 
   internal static class AvailabilityPolicy {
-    internal const uint HoldFlags = 2147483649;
-    internal const uint ReleaseFlags = 2147483648;
+    internal const uint HoldFlags = 0x80000001;
+    internal const uint ReleaseFlags = 0x80000000;
     internal static bool IsResume(System.ServiceProcess.PowerBroadcastStatus value) {
       return value == System.ServiceProcess.PowerBroadcastStatus.ResumeSuspend ||
         value == System.ServiceProcess.PowerBroadcastStatus.ResumeCritical ||
@@ -335,12 +335,12 @@ namespace BrasaLor.Connect.ServiceHost {
       }
     }
     internal static Process StartInSession(string application, string arguments, string directory, uint session, string desktop) {
-      IntPtr process0 = IntPtr.Zero, token = IntPtr.Zero, environment = IntPtr.Zero;
+      IntPtr processToken = IntPtr.Zero, token = IntPtr.Zero, environment = IntPtr.Zero;
       PROCESS_INFORMATION process = new PROCESS_INFORMATION();
       try {
         const uint tokenOpenAccess = TOKEN_ASSIGN_PRIMARY | TOKEN_DUPLICATE | TOKEN_QUERY | TOKEN_ADJUST_DEFAULT | TOKEN_ADJUST_SESSIONID;
-        if (!OpenProcessToken(GetCurrentProcess(), tokenOpenAccess, out process0)) throw new Win32Exception(Marshal.GetLastWin32Error());
-        if (!DuplicateTokenEx(process0, MAXIMUM_ALLOWED, IntPtr.Zero, SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation, TOKEN_TYPE.TokenPrimary, out token)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!OpenProcessToken(GetCurrentProcess(), tokenOpenAccess, out processToken)) throw new Win32Exception(Marshal.GetLastWin32Error());
+        if (!DuplicateTokenEx(processToken, MAXIMUM_ALLOWED, IntPtr.Zero, SECURITY_IMPERSONATION_LEVEL.SecurityImpersonation, TOKEN_TYPE.TokenPrimary, out token)) throw new Win32Exception(Marshal.GetLastWin32Error());
         // This moves the duplicated service token into the target session. The length 4 is the
         // size of the uint.
         if (!SetTokenInformation(token, TOKEN_INFORMATION_CLASS.TokenSessionId, ref session, 4)) throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -355,7 +355,7 @@ namespace BrasaLor.Connect.ServiceHost {
         if (process.process != IntPtr.Zero) CloseHandle(process.process);
         if (environment != IntPtr.Zero) DestroyEnvironmentBlock(environment);
         if (token != IntPtr.Zero) CloseHandle(token);
-        if (process0 != IntPtr.Zero) CloseHandle(process0);
+        if (processToken != IntPtr.Zero) CloseHandle(processToken);
       }
     }
     enum TOKEN_TYPE : int { TokenPrimary = 1 }
